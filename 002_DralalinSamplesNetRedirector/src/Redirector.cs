@@ -13,9 +13,9 @@ namespace Dralalin.Samples.Net.Redirector
 		public static Socket GetSocket(TcpClient client)
 		{
 			PropertyInfo pinfo;
-			// Reads the non-public "Client" property by reflection to reach the underlying Socket
+			// Reads the "Client" property, public or not, by reflection to reach the underlying Socket
 			// and its RemoteEndPoint.
-			pinfo = client.GetType().GetProperty("Client", BindingFlags.NonPublic | BindingFlags.Instance);
+			pinfo = client.GetType().GetProperty("Client", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 			return (Socket) pinfo.GetValue(client, null);
 		}
 	}
@@ -138,8 +138,8 @@ namespace Dralalin.Samples.Net.Redirector
 		// handler
 		override public bool OnAccept(TcpClient tcp)
 		{
-			TcpLinkFactory.Create(Redirector.RemoteHost, Redirector.RemotePort, tcp);
 			Trace.WriteLine("Accept incoming connection: " + TcpHack.GetSocket(tcp).RemoteEndPoint);
+			TcpLinkFactory.Create(Redirector.RemoteHost, Redirector.RemotePort, tcp);
 			return true;
 		}
 	}
