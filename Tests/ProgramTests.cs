@@ -89,7 +89,8 @@ namespace Dralalin.Samples.Net.Tests {
 			using (TcpClient tcpA = Connect(5000))
 			using (TcpClient tcpB = Connect(5000)) {
 				Assert.Equal(abLong, SendAndRead(tcpA, abLong));
-				Assert.Equal(Encoding.ASCII.GetBytes("short"), SendAndRead(tcpB, Encoding.ASCII.GetBytes("short")));
+				byte[] abShort = Encoding.ASCII.GetBytes("short");
+				Assert.Equal(abShort, SendAndRead(tcpB, abShort));
 			}
 		}
 
@@ -108,8 +109,9 @@ namespace Dralalin.Samples.Net.Tests {
 			using (Program red = new Program(Redirector, "Redirector", "-lport", "7101", "-unknown", "-port", "5000", "-logfile", "relay.log")) {
 				Connect(5000).Close();
 				for (int i = 0; i < 2; i++) {
+					byte[] abData = Encoding.ASCII.GetBytes("relay " + i);
 					using (TcpClient tcp = Connect(7101)) {
-						Assert.Equal(Encoding.ASCII.GetBytes("relay " + i), SendAndRead(tcp, Encoding.ASCII.GetBytes("relay " + i)));
+						Assert.Equal(abData, SendAndRead(tcp, abData));
 					}
 				}
 				Assert.Contains("Accept incoming connection: 127.0.0.1:", red.Output);
