@@ -91,6 +91,8 @@ namespace Dralalin.Samples.Net.Tests {
 				Assert.Equal(abLong, SendAndRead(tcpA, abLong));
 				byte[] abShort = Encoding.ASCII.GetBytes("short");
 				Assert.Equal(abShort, SendAndRead(tcpB, abShort));
+				tcpB.Client.Shutdown(SocketShutdown.Send);
+				Assert.Equal(0, tcpB.Client.Receive(new byte[1]));
 			}
 		}
 

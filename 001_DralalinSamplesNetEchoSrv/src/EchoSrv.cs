@@ -46,6 +46,10 @@ namespace Dralalin.Samples.Net.EchoSrv
 			catch (Exception) 
 			{
 			}
+			finally
+			{
+				m_tcp.Close();
+			}
 		}
 	}
 

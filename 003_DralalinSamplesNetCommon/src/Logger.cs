@@ -22,10 +22,6 @@ namespace Dralalin.Samples.Net.Common {
 		/// </summary>
 		private static void InternalInit() {
 			if (!s_fInitialized) {
-				// Set before the file is opened, so a failing FileStream leaves the logger marked
-				// initialized with no file stream, and later log calls then fail on the null
-				// stream.
-				s_fInitialized = true;
 				Trace.AutoFlush = true;
 				// Clearing removes the default listener, leaving only the console and the log file
 				// as outputs.
@@ -42,6 +38,8 @@ namespace Dralalin.Samples.Net.Common {
 					s_stmLog = new FileStream(s_sLogFile, FileMode.Append);
 					Trace.Listeners.Add(new TextWriterTraceListener(s_stmLog));
 				}
+				// Set once the file is open, so a failing FileStream is tried again on the next call.
+				s_fInitialized = true;
 			}
 		} //InternalInit()
 		
@@ -78,10 +76,10 @@ namespace Dralalin.Samples.Net.Common {
 				InternalInit();
 				string sData = DateTime.Now+" "+s;
 				System.Console.WriteLine(sData);
-				for (int i=0,n=sData.Length;i<n;i++) {
-					// Each char is cut to its low byte, so for example 'é' (U+00E9) is written as
-					// 0xE9 and characters above U+00FF lose their high byte.
-					s_stmLog.WriteByte((byte)(sData[i]));
+				// UTF-8, as the Trace listener writes its lines to the same file.
+				byte[] abData = System.Text.Encoding.UTF8.GetBytes(sData);
+				for (int i=0,n=abData.Length;i<n;i++) {
+					s_stmLog.WriteByte(abData[i]);
 				}
 				s_stmLog.WriteByte((byte)'\n');
 				s_stmLog.Flush();
@@ -119,12 +117,14 @@ namespace Dralalin.Samples.Net.Common {
 		/// <param name="nStart">Byte index to start writing from. First index in array is 0.</param>
 		/// <param name="nLen">How many bytes to write to the log.</param>
 		public static void Log(byte[] abData,int nStart,int nLen) {
-			InternalInit();
-			// Unlike Log(string), this path takes no lock and writes no timestamp, and nothing
-			// goes to the console.
-			s_stmLog.Write(abData,nStart,nLen);
-			s_stmLog.WriteByte((byte)'\n');
-			s_stmLog.Flush();
+			// Like Log(string), this path takes the lock; unlike it, it writes no timestamp, and
+			// nothing goes to the console.
+			lock(typeof(Logger)) {
+				InternalInit();
+				s_stmLog.Write(abData,nStart,nLen);
+				s_stmLog.WriteByte((byte)'\n');
+				s_stmLog.Flush();
+			}
 		} //Log(byte[],int,int)
 	}
 }
