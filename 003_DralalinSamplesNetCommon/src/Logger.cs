@@ -77,12 +77,7 @@ namespace Dralalin.Samples.Net.Common {
 				string sData = DateTime.Now+" "+s;
 				System.Console.WriteLine(sData);
 				// UTF-8, as the Trace listener writes its lines to the same file.
-				byte[] abData = System.Text.Encoding.UTF8.GetBytes(sData);
-				for (int i=0,n=abData.Length;i<n;i++) {
-					s_stmLog.WriteByte(abData[i]);
-				}
-				s_stmLog.WriteByte((byte)'\n');
-				s_stmLog.Flush();
+				Log(System.Text.Encoding.UTF8.GetBytes(sData));
 			}
 		} //Log(string)
 
