@@ -43,7 +43,7 @@ namespace Dralalin.Samples.Net.Tests {
 	}
 
 	public class ProgramTests {
-		private const string EchoSrv = "001_DralalinSamplesNetEchoSrv", Redirector = "002_DralalinSamplesNetRedirector";
+		private const string EchoSrv = "Dralalin.Samples.Net.EchoSrv", Redirector = "Dralalin.Samples.Net.Redirector";
 
 		public static bool WaitFor(Func<bool> f) {
 			for (int i = 0; i < 100 && !f(); i++) Thread.Sleep(100);
