@@ -45,20 +45,20 @@ namespace Dralalin.Samples.Net.Redirector
 		public void ThreadProc()
 		{
 			int nSize = 4096;
-			byte[] szBuffer = new byte[nSize];
+			byte[] abBuffer = new byte[nSize];
 			int nRead = 0;
 
 			try
 			{
 				// Read returns 0 when the peer shuts down its side, which ends the relay loop. Any
 				// exception also ends it and is swallowed.
-				while( (nRead = m_stmIn.Read(szBuffer, 0, nSize)) > 0 )
+				while( (nRead = m_stmIn.Read(abBuffer, 0, nSize)) > 0 )
 				{
 					Trace.WriteLine("send " + nRead + " raw bytes:", m_sHeader);
 					// Only the first nRead bytes are valid; the rest of the buffer may hold data
 					// from an earlier read.
-					Logger.Log(szBuffer, 0, nRead);
-					m_stmOut.Write(szBuffer, 0, nRead);
+					Logger.Log(abBuffer, 0, nRead);
+					m_stmOut.Write(abBuffer, 0, nRead);
 				}
 			}
 			catch (Exception) { }
