@@ -146,30 +146,30 @@ namespace Dralalin.Samples.Net.Redirector
 
 	class Redirector : AppConfig
 	{
-		private static int m_nLocalPort = -1;
+		private static int s_nLocalPort = -1;
 		public static int LocalPort 
 		{
 			// A value of -1 marks "not yet set". A port given on the command line (>= 0) skips the
 			// configuration lookup.
-			get { if (m_nLocalPort >= 0) return m_nLocalPort; return m_nLocalPort = AppConfig.getInt("LocalPort", 7000); }
+			get { if (s_nLocalPort >= 0) return s_nLocalPort; return s_nLocalPort = AppConfig.getInt("LocalPort", 7000); }
 		}
-		private static string m_sLocalHost = null;
+		private static string s_sLocalHost = null;
 		public static string LocalHost 
 		{
 			// Null marks "not yet set". A host set by -lhost or -host is kept and configuration is
 			// not read.
-			get { if (m_sLocalHost != null) return m_sLocalHost; return m_sLocalHost = AppConfig.getStr("LocalHost", "localhost"); }
+			get { if (s_sLocalHost != null) return s_sLocalHost; return s_sLocalHost = AppConfig.getStr("LocalHost", "localhost"); }
 		}
 
-		private static int m_nRemotePort = -1;
+		private static int s_nRemotePort = -1;
 		public static int RemotePort 
 		{
-			get { if (m_nRemotePort >= 0) return m_nRemotePort; return m_nRemotePort = AppConfig.getInt("RemotePort", 5000); }
+			get { if (s_nRemotePort >= 0) return s_nRemotePort; return s_nRemotePort = AppConfig.getInt("RemotePort", 5000); }
 		}
-		private static string m_sRemoteHost = null;
+		private static string s_sRemoteHost = null;
 		public static string RemoteHost 
 		{
-			get { if (m_sRemoteHost != null) return m_sRemoteHost; return m_sRemoteHost = AppConfig.getStr("RemoteHost", "localhost"); }
+			get { if (s_sRemoteHost != null) return s_sRemoteHost; return s_sRemoteHost = AppConfig.getStr("RemoteHost", "localhost"); }
 		}
 
 		private void Run()
@@ -215,11 +215,11 @@ namespace Dralalin.Samples.Net.Redirector
 					
 					switch (sName.ToLower())
 					{
-						case "-host": m_sRemoteHost = sValue; break;
+						case "-host": s_sRemoteHost = sValue; break;
 						// int.Parse throws on a non-numeric port, which stops startup.
-						case "-port": m_nRemotePort = int.Parse(sValue); break;
-						case "-lhost": m_sLocalHost = sValue; break;
-						case "-lport": m_nLocalPort = int.Parse(sValue); break;
+						case "-port": s_nRemotePort = int.Parse(sValue); break;
+						case "-lhost": s_sLocalHost = sValue; break;
+						case "-lport": s_nLocalPort = int.Parse(sValue); break;
 						case "-logfile": Logger.LogFile = sValue; break;
 						// Unrecognized name-value param, back up a step so we're in-sync
 						default: --i; --j; break;
