@@ -105,10 +105,10 @@ namespace Dralalin.Samples.Net.Redirector
 				TcpClient tcpOut = new TcpClient(m_sHost, m_nPort);
 
 				// create in-connection links
-				TcpUnaryLink slOut  = new TcpUnaryLink(m_tcpIn, tcpOut);
+				new TcpUnaryLink(m_tcpIn, tcpOut);
 				// Two links, one per direction, each on its own thread. Together they form a full
 				// duplex relay.
-				TcpUnaryLink slIn  = new TcpUnaryLink(tcpOut, m_tcpIn);
+				new TcpUnaryLink(tcpOut, m_tcpIn);
 			}
 			catch (Exception) 
 			{
