@@ -156,7 +156,7 @@ namespace Dralalin.Samples.Net.Redirector
 		private static string s_sLocalHost = null;
 		public static string LocalHost 
 		{
-			// Null marks "not yet set". A host set by -lhost or -host is kept and configuration is
+			// Null marks "not yet set". A host set by -lhost is kept and configuration is
 			// not read.
 			get { if (s_sLocalHost != null) return s_sLocalHost; return s_sLocalHost = AppConfig.getStr("LocalHost", "localhost"); }
 		}
