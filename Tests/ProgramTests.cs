@@ -110,6 +110,10 @@ namespace Dralalin.Samples.Net.Tests {
 			using (new Program(EchoSrv, "EchoSrv"))
 			using (Program red = new Program(Redirector, "Redirector", "-lport", "7101", "-unknown", "-port", "5000", "-logfile", "relay.log")) {
 				Connect(5000).Close();
+				// Clients that send and hang up at once must not end the redirector.
+				for (int i = 0; i < 20; i++) {
+					using (TcpClient tcp = Connect(7101)) tcp.GetStream().Write(new byte[20]);
+				}
 				for (int i = 0; i < 2; i++) {
 					byte[] abData = Encoding.ASCII.GetBytes("relay " + i);
 					using (TcpClient tcp = Connect(7101)) {

@@ -99,6 +99,9 @@ namespace Dralalin.Samples.Net.Redirector
 		// threads
 		private void ThreadProc()
 		{
+			// Read first: once the first link ends, it has closed this socket, and its endpoint can
+			// no longer be read.
+			string sClient = TcpHack.GetSocket(m_tcpIn).RemoteEndPoint.ToString();
 			try
 			{
 				// open out socket
@@ -112,9 +115,10 @@ namespace Dralalin.Samples.Net.Redirector
 			}
 			catch (Exception) 
 			{
-				// Connect failure drops the accepted client, so no links are created for it.
+				// Connect failure drops the accepted client, so no links are created for it. A client
+				// that hangs up before the second link is made lands here too.
 				Trace.WriteLine("failed connect to " + m_sHost + ":" + m_nPort + ", connection closed", 
-					TcpHack.GetSocket(m_tcpIn).RemoteEndPoint.ToString());
+					sClient);
 				m_tcpIn.Close(); 
 			}
 		}
